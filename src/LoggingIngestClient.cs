@@ -1,4 +1,10 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using Dravonix.Sdk.Core.Errors;
+using Dravonix.Sdk.Core.Ingest;
+using Dravonix.Sdk.Logging.Models;
 
 namespace Dravonix.Sdk.Logging
 {
@@ -11,11 +17,11 @@ namespace Dravonix.Sdk.Logging
         // HTTP POST path, relative to the gateway base address the SDK is configured with.
         private const string LogsPath = "v1/observability/ingest/logs";
 
-        private readonly Dravonix.Sdk.Core.Ingest.TelemetryBatchDispatcher _dispatcher;
+        private readonly TelemetryBatchDispatcher _dispatcher;
         private readonly int _maxBatchSize;
 
         /// <summary>Creates a client over the shared dispatcher; requires a positive batch size (the max records sent in one request).</summary>
-        public LoggingIngestClient(Dravonix.Sdk.Core.Ingest.TelemetryBatchDispatcher dispatcher, int maxBatchSize)
+        public LoggingIngestClient(TelemetryBatchDispatcher dispatcher, int maxBatchSize)
         {
             _dispatcher = dispatcher ?? throw new System.ArgumentNullException(nameof(dispatcher));
             if (maxBatchSize <= 0)
@@ -26,9 +32,9 @@ namespace Dravonix.Sdk.Logging
         }
 
         /// <inheritdoc />
-        public async System.Threading.Tasks.Task<Dravonix.Sdk.Logging.Models.LogIngestResult> IngestAsync(
-            System.Collections.Generic.IReadOnlyList<Dravonix.Sdk.Logging.Models.LogEntry> records,
-            System.Threading.CancellationToken cancellationToken = default)
+        public async Task<LogIngestResult> IngestAsync(
+            IReadOnlyList<LogEntry> records,
+            CancellationToken cancellationToken = default)
         {
             System.ArgumentNullException.ThrowIfNull(records);
             // Runs before the event id check, so a batch with both faults fails with
@@ -38,18 +44,18 @@ namespace Dravonix.Sdk.Logging
             ValidateEventIds(records);         // an event id is the idempotency key — every record must carry one
             // Records are copied into a new object list for the shared dispatcher. _maxBatchSize
             // is the per-request chunk size, never below 1 because of the constructor check.
-            var result = await _dispatcher.DispatchAsync(LogsPath, System.Linq.Enumerable.ToList(System.Linq.Enumerable.Cast<object>(records)), _maxBatchSize, cancellationToken)
+            var result = await _dispatcher.DispatchAsync(LogsPath, records.Cast<object>().ToList(), _maxBatchSize, cancellationToken)
                 .ConfigureAwait(false);
-            return new Dravonix.Sdk.Logging.Models.LogIngestResult
+            return new LogIngestResult
             {
                 Submitted = result.Submitted, Accepted = result.Accepted, Dropped = result.Dropped, Duplicates = result.Duplicates,
                 BatchesSent = result.BatchesSent, Retries = result.Retries,
-                Rejected = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(result.Rejected,
-                    r => new Dravonix.Sdk.Core.Ingest.SdkRejection { EventId = r.EventId, Reason = r.Reason, Detail = r.Detail }))
+                Rejected = result.Rejected
+                    .Select(r => new SdkRejection { EventId = r.EventId, Reason = r.Reason, Detail = r.Detail }).ToList()
             };
         }
 
-        private static void ValidateNoSpoofedTenancy(System.Collections.Generic.IReadOnlyList<Dravonix.Sdk.Logging.Models.LogEntry> records)
+        private static void ValidateNoSpoofedTenancy(IReadOnlyList<LogEntry> records)
         {
             foreach (var record in records)
             {
@@ -60,7 +66,7 @@ namespace Dravonix.Sdk.Logging
                     continue;
                 }
                 // The first reserved key found in Resource rejects the whole batch.
-                var reserved = Dravonix.Sdk.Core.Ingest.DravonixIngestTenancy.FindReservedKey(record.Resource);
+                var reserved = DravonixIngestTenancy.FindReservedKey(record.Resource);
                 if (reserved is not null)
                 {
                     throw new DravonixSdkException(
@@ -70,10 +76,10 @@ namespace Dravonix.Sdk.Logging
             }
         }
 
-        private static void ValidateEventIds(System.Collections.Generic.IReadOnlyList<Dravonix.Sdk.Logging.Models.LogEntry> records)
+        private static void ValidateEventIds(IReadOnlyList<LogEntry> records)
         {
             // Whitespace-only ids count as missing. One bad record rejects the whole batch.
-            if (System.Linq.Enumerable.Any(records, r => r is null || string.IsNullOrWhiteSpace(r.EventId)))
+            if (records.Any(r => r is null || string.IsNullOrWhiteSpace(r.EventId)))
             {
                 throw new DravonixSdkException("INVALID_REQUEST", "Every log record requires a client-supplied eventId (idempotency key).");
             }
