@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Dravonix.Sdk.Core.Ingest;
 
 namespace Dravonix.Sdk.Logging.Models
 {
@@ -42,7 +43,7 @@ namespace Dravonix.Sdk.Logging.Models
         public int BatchesSent { get; internal set; }
         public int Retries { get; internal set; }
         /// <summary>Rejected records: never reported as a success.</summary>
-        public System.Collections.Generic.IReadOnlyList<Dravonix.Sdk.Core.Ingest.SdkRejection> Rejected { get; internal set; } = System.Array.Empty<Dravonix.Sdk.Core.Ingest.SdkRejection>();
+        public IReadOnlyList<SdkRejection> Rejected { get; internal set; } = Array.Empty<SdkRejection>();
         /// <summary>All counted loss: dropped + rejected.</summary>
         public int CountedLoss => Dropped + Rejected.Count;
     }
